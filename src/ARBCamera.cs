@@ -5,12 +5,7 @@ using CommonLib;
 using CommonLib.Units;
 using CommonLib.Control;
 using CommonLib.IManager;
-using Management;
-using CommonLib.Security.Encrypt;
-using CommonLib.Security;
-using CommonLib.Control.Resource;
 using DllDBMan;
-using CommonLib.Control.Resource.DB;
 
 namespace DllAutoRecoveryBackupMan
 {
