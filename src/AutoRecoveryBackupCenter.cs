@@ -981,14 +981,18 @@ namespace DllAutoRecoveryBackupMan
                                 DateTime dtDisconn = arbCam.m_ARBSectionMan.m_StandbyARBSection.m_arbInfo.m_tDisConnTime;
                                 DateTime dtReconn = dt;
 
+                                // The runtime may give the DST end as its last millisecond
+                                // (02:59:59.999, not 03:00); it is rounded up to the whole second,
+                                // or the split below falls just inside DST and recurses endlessly.
+                                DateTime dstEnd = daylight.End.AddTicks((TimeSpan.TicksPerSecond - daylight.End.Ticks % TimeSpan.TicksPerSecond) % TimeSpan.TicksPerSecond);
                                 DateTime utcDST_Start = daylight.Start.ToUniversalTime();
-                                DateTime utcDST_End = daylight.End.ToUniversalTime();
+                                DateTime utcDST_End = dstEnd.ToUniversalTime();
                                 // Despite its name, this is the DST end in UTC minus one delta.
                                 // For example, with a UTC end of 01:00 and a delta of 1 h, this is
                                 // 00:00, and the value on the next line is 23:00 the previous day.
                                 DateTime utcDST_Start_PlusDelta = utcDST_End.Subtract(daylight.Delta);
                                 DateTime utcDST_Start_MinusDelta = utcDST_Start_PlusDelta.Subtract(daylight.Delta);
-                                DateTime utcDST_End_PlusDelta = daylight.End.ToUniversalTime();
+                                DateTime utcDST_End_PlusDelta = dstEnd.ToUniversalTime();
                                 
                                 bool bDisconDST = TimeZoneInfo.Local.IsDaylightSavingTime(dtDisconn);
                                 bool bReconnDST = TimeZoneInfo.Local.IsDaylightSavingTime(dtReconn);
