@@ -102,27 +102,15 @@ public class JobTests
     [Fact]
     public void BackupFailure_MovesTheGapStartToTheLastRecord_AndRetries()
     {
-        uint uid = NewUID();
-        DateTime now = Now();
-        Core.m_Recorder.AddFootage(uid, 1, now.AddHours(-1), now);
-        Core.m_Recorder.m_nBackupTime = 60000;
-        try
+        DuringSlowBackup((uid, now, section) =>
         {
-            Outage(uid, now.AddMinutes(-10), now.AddMinutes(-2));
-            ARBSection section = WaitForBackup(uid);
-
             Send(EVENT_TYPE.EV_AUTO_RECOVERY_BACKUP_FAIL, now, new RecordChanged { m_nUID = uid, m_tLastRecordTime = TimeT(now.AddMinutes(-8)) });
 
             WaitUntil(() => section.m_nTryCount == 2);
             Assert.Equal(REQ_STEP.REQ_OVERLAP_TRACK, section.m_nReqStep);
             Assert.Equal(ARB_STATUS.WAIT, Center.GetARBCamera(uid).m_nProgressStatus);
             Assert.Equal(now.AddMinutes(-8), Rows(uid).Single().m_tDisConnTime);
-        }
-        finally
-        {
-            Core.m_Recorder.m_nBackupTime = 0;
-            Delete(uid);
-        }
+        });
     }
 
     [Theory]
@@ -155,22 +143,20 @@ public class JobTests
     [Fact]
     public void Timeouts_StopALongBackupOnce_AndRetryAnUnansweredSearch()
     {
-        uint slow = NewUID(), silent = NewUID();
-        DateTime now = Now();
-        Core.m_Recorder.AddFootage(slow, 1, now.AddHours(-1), now);
-        Core.m_Recorder.m_nBackupTime = 60000;
-        try
+        DuringSlowBackup((uid, now, section) =>
         {
-            Outage(slow, now.AddMinutes(-10), now.AddMinutes(-2));
-            ARBSection section = WaitForBackup(slow);
             section.m_dtReqTime = DateTime.UtcNow.AddHours(-1);
 
             WaitUntil(() => section.m_nTryCount == 2);
-            Assert.Single(Core.GetRequests(), x => x.m_nCommand == REQ_TYPE.AUTO_RECOVERY_BACKUP_STOP && ((Camera)x.m_lstData[0]).m_nUID == slow);
-            Assert.Equal(now.AddMinutes(-2), Rows(slow).Single().m_tDisConnTime);
+            Assert.Single(Core.GetRequests(), x => x.m_nCommand == REQ_TYPE.AUTO_RECOVERY_BACKUP_STOP && ((Camera)x.m_lstData[0]).m_nUID == uid);
+            Assert.Equal(now.AddMinutes(-2), Rows(uid).Single().m_tDisConnTime);
+        });
 
-            // The retry below holds the check's timer thread for its 60 s wait, so it comes last.
-            Outage(silent, now.AddMinutes(-10), now.AddMinutes(-2));
+        // This retry holds the check's timer thread for its 60 s wait, so it comes last.
+        uint silent = NewUID();
+        try
+        {
+            Outage(silent, Now().AddMinutes(-10), Now().AddMinutes(-2));
             ARBSection search = Center.GetARBCamera(silent).m_CurrentARBSection;
             WaitUntil(() => search.m_nTryCount == 2, 30);
             Assert.Equal(REQ_STEP.REQ_OVERLAP_TRACK, search.m_nReqStep);
@@ -178,8 +164,6 @@ public class JobTests
         }
         finally
         {
-            Core.m_Recorder.m_nBackupTime = 0;
-            Delete(slow);
             Delete(silent);
         }
     }
@@ -187,14 +171,8 @@ public class JobTests
     [Fact]
     public void BackupStop_StopsTheCamera_MovesTheGapStartForward_AndReleasesTheWait()
     {
-        uint uid = NewUID();
-        DateTime now = Now();
-        Core.m_Recorder.AddFootage(uid, 1, now.AddHours(-1), now);
-        Core.m_Recorder.m_nBackupTime = 60000;
-        try
+        DuringSlowBackup((uid, now, section) =>
         {
-            Outage(uid, now.AddMinutes(-10), now.AddMinutes(-2));
-            WaitForBackup(uid);
             ARBCamera arbCam = Center.GetARBCamera(uid);
             arbCam.WaitBackupStop.Reset();
             long tStart = TimeT(now.AddMinutes(-10).AddSeconds(-30));
@@ -207,12 +185,7 @@ public class JobTests
             Assert.Equal(ARB_STATUS.STOP, arbCam.m_nProgressStatus);
             Assert.Equal(now.AddMinutes(-7), Rows(uid).Single().m_tDisConnTime);
             Assert.True(arbCam.WaitBackupStop.WaitOne(0));
-        }
-        finally
-        {
-            Core.m_Recorder.m_nBackupTime = 0;
-            Delete(uid);
-        }
+        });
     }
 
     [Fact]

@@ -124,17 +124,27 @@ static class Plugin
     }
 
     /// <summary>
-    /// Waits until the camera's first sub-section is being backed up.
+    /// Runs body while a camera's gap (now - 10 min to now - 2 min) is being backed up by a recorder
+    /// that takes a minute for it; the camera is deleted after.
     /// </summary>
-    public static ARBSection WaitForBackup(uint nUID)
+    public static void DuringSlowBackup(Action<uint, DateTime, ARBSection> body)
     {
-        WaitUntil(() =>
+        uint uid = NewUID();
+        DateTime now = Now();
+        Core.m_Recorder.AddFootage(uid, 1, now.AddHours(-1), now);
+        Core.m_Recorder.m_nBackupTime = 60000;
+        try
         {
-            ARBCamera arbCam = Center.GetARBCamera(nUID);
-            return arbCam != null && arbCam.m_CurrentARBSection != null && arbCam.m_bBackupStart &&
-                arbCam.m_CurrentARBSection.m_nReqStep == REQ_STEP.REQ_BACKUP;
-        });
-        return Center.GetARBCamera(nUID).m_CurrentARBSection;
+            Outage(uid, now.AddMinutes(-10), now.AddMinutes(-2));
+            ARBCamera arbCam = Center.GetARBCamera(uid);
+            WaitUntil(() => arbCam.m_bBackupStart && arbCam.m_CurrentARBSection.m_nReqStep == REQ_STEP.REQ_BACKUP);
+            body(uid, now, arbCam.m_CurrentARBSection);
+        }
+        finally
+        {
+            Core.m_Recorder.m_nBackupTime = 0;
+            Delete(uid);
+        }
     }
 
     /// <summary>

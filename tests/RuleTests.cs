@@ -127,15 +127,8 @@ public class RuleTests
     [Fact]
     public void ARefusedBackupFailsTheSubSection_AndTheGapIsRetriedFromItsStart()
     {
-        uint uid = NewUID();
-        DateTime now = Now();
-        Core.m_Recorder.AddFootage(uid, 1, now.AddHours(-1), now);
-        Core.m_Recorder.m_nBackupTime = 60000;
-        try
+        DuringSlowBackup((uid, now, section) =>
         {
-            Outage(uid, now.AddMinutes(-10), now.AddMinutes(-2));
-            ARBSection section = WaitForBackup(uid);
-
             RequestObj refused = new RequestObj { m_nCommand = REQ_TYPE.AUTO_RECOVERY_BACKUP, m_nResCode = RES_CODE.ERROR };
             refused.m_lstData.Add(Cam(uid));
             Core.SendResponse(refused);
@@ -143,12 +136,7 @@ public class RuleTests
             WaitUntil(() => section.m_nTryCount == 2);
             Assert.True(section.m_listSubBackupSection[0].m_bBackupFail);
             Assert.Equal(now.AddMinutes(-10), Rows(uid).Single().m_tDisConnTime);
-        }
-        finally
-        {
-            Core.m_Recorder.m_nBackupTime = 0;
-            Delete(uid);
-        }
+        });
     }
 
     [Fact]
