@@ -117,9 +117,9 @@ namespace Host
     public class Recorder
     {
         /// <summary>
-        /// Milliseconds before an answer, and before a backup is done.
+        /// Milliseconds before an answer, and that a backup takes.
         /// </summary>
-        public int m_nLatency = 50;
+        private const int LATENCY = 50;
         public int m_nBackupTime = 0;
 
         private readonly CoreMan m_Core;
@@ -176,13 +176,13 @@ namespace Host
             switch (ReqObj.m_nCommand)
             {
                 case REQ_TYPE.MEDIA_MAN:
-                    Answer(m_nLatency, () => m_Core.SendResponse(Response(REQ_TYPE.MEDIA_MAN, camera, storage.Count)));
+                    Answer(LATENCY, () => m_Core.SendResponse(Response(REQ_TYPE.MEDIA_MAN, camera, storage.Count)));
                     break;
 
                 case REQ_TYPE.TRACK_REQUEST:
                     OverlapTrack overlap = new OverlapTrack { m_nUID = nUID };
                     overlap.m_lstTrackID = storage.Where(x => Inside(x.Value, track.m_tStart, track.m_tEnd).Count > 0).Select(x => x.Key).ToList();
-                    Answer(m_nLatency, () => m_Core.SendResponse(Response(REQ_TYPE.GET_OVERLAP_TRACK, overlap, 0)));
+                    Answer(LATENCY, () => m_Core.SendResponse(Response(REQ_TYPE.GET_OVERLAP_TRACK, overlap, 0)));
                     break;
 
                 case REQ_TYPE.SEARCH_TIME:
@@ -190,14 +190,14 @@ namespace Host
                     List<RecordTime> periods;
                     if (storage.TryGetValue((uint)search.m_nTrackID, out periods))
                         timeline.m_lstRecordTime = Inside(periods, search.m_tStart, search.m_tEnd);
-                    Answer(m_nLatency, () => m_Core.SendResponse(Response(REQ_TYPE.GET_TIMELINE_EXT, timeline, 0)));
+                    Answer(LATENCY, () => m_Core.SendResponse(Response(REQ_TYPE.GET_TIMELINE_EXT, timeline, 0)));
                     break;
 
                 case REQ_TYPE.AUTO_RECOVERY_BACKUP:
                     lock (m_dicBackup)
                         m_dicBackup[nUID] = camera;
-                    Answer(m_nLatency, () => m_Core.SendResponse(Response(REQ_TYPE.AUTO_RECOVERY_BACKUP, camera, 0)));
-                    Answer(2 * m_nLatency + m_nBackupTime, () => Backup(camera, storage));
+                    Answer(LATENCY, () => m_Core.SendResponse(Response(REQ_TYPE.AUTO_RECOVERY_BACKUP, camera, 0)));
+                    Answer(2 * LATENCY + m_nBackupTime, () => Backup(camera, storage));
                     break;
 
                 case REQ_TYPE.AUTO_RECOVERY_BACKUP_STOP:
@@ -210,7 +210,7 @@ namespace Host
                     RecordChanged stopped = new RecordChanged { m_nUID = nUID };
                     if (last != null)
                         stopped.m_tStartRecordTime = ToTimeT(last.m_AutoRecoveryBackup.m_tStartTime);
-                    Answer(m_nLatency, () => m_Core.SendEvent(Event(EVENT_TYPE.EV_AUTO_RECOVERY_BACKUP_STOP, nUID, stopped)));
+                    Answer(LATENCY, () => m_Core.SendEvent(Event(EVENT_TYPE.EV_AUTO_RECOVERY_BACKUP_STOP, nUID, stopped)));
                     break;
             }
             return (int)RESULT.SUCCESS;
