@@ -23,14 +23,13 @@ namespace CommonLib.IManager
         public int m_nParam;
         public int m_nParam2;
         public List<BaseObj> m_lstData = new List<BaseObj>();
-        private Stack<KeyValuePair<MAN_TYPE, int>> m_stkRequestor = new Stack<KeyValuePair<MAN_TYPE, int>>();
 
         /// <summary>
-        /// Records who asked, so that the answer can be routed back along the same way.
+        /// Names who asked, for routing the answer back; the core stand-in has one link to each
+        /// manager and answers through it, so nothing needs to be kept here.
         /// </summary>
         public void PushRequestor(MAN_TYPE nManType, int nSeqID)
         {
-            m_stkRequestor.Push(new KeyValuePair<MAN_TYPE, int>(nManType, nSeqID));
         }
     }
 
