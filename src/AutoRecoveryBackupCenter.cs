@@ -576,6 +576,11 @@ namespace DllAutoRecoveryBackupMan
         {
             ARBCamera arbCam = null;
             arbCam = GetARBCamera(UID);
+            // A camera with no current gap has nothing that the response answers, so it is dropped.
+            if (arbCam != null && arbCam.m_CurrentARBSection == null)
+            {
+                arbCam = null;
+            }
 
             if (arbCam != null)
             {
@@ -1028,27 +1033,29 @@ namespace DllAutoRecoveryBackupMan
 
                                     // The recursive disconnect opens a new standby section at the
                                     // transition point, and the recursive connect closes it at the
-                                    // real reconnection time. Both copies keep the original unit
-                                    // list, so the same cameras are processed again.
+                                    // real reconnection time. Both copies keep only this camera of
+                                    // the unit list, so the other cameras get no extra gap.
                                     if (bDisconDST != bReconnDST)
                                     {
+                                        EventObj EvtCam = EvtObj.Copy();
+                                        EvtCam.m_lstData.RemoveAll(x => x is Camera && x != cam);
                                         if (bDisconDST == true)
                                         {
-                                            EventObj Evt = EvtObj.Copy();
+                                            EventObj Evt = EvtCam.Copy();
                                             Evt.m_tEvent = utcDST_Start_PlusDelta;
                                             EventDeviceDisConnect(Evt);
 
-                                            EventObj Evt2 = EvtObj.Copy();
+                                            EventObj Evt2 = EvtCam.Copy();
                                             Evt2.m_tEvent = dtReconn;
                                             EventDeviceConnect(Evt2);
                                         }
                                         else
                                         {
-                                            EventObj Evt = EvtObj.Copy();
+                                            EventObj Evt = EvtCam.Copy();
                                             Evt.m_tEvent = utcDST_Start;
                                             EventDeviceDisConnect(Evt);
 
-                                            EventObj Evt2 = EvtObj.Copy();
+                                            EventObj Evt2 = EvtCam.Copy();
                                             Evt2.m_tEvent = dtReconn;
                                             EventDeviceConnect(Evt2);
                                         }

@@ -81,6 +81,12 @@ public class JobTests
         Assert.Equal(now.AddMinutes(-10).AddSeconds(-30), copied.m_tStartTime);
         Assert.Equal(now.AddMinutes(-2).AddSeconds(10), copied.m_tEndTime);
         Assert.Empty(Rows(uid));
+
+        // A late answer, once the camera has no gap left, is dropped.
+        RequestObj late = new RequestObj { m_nCommand = REQ_TYPE.GET_OVERLAP_TRACK, m_nResCode = RES_CODE.ERROR };
+        late.m_lstData.Add(new OverlapTrack { m_nUID = uid });
+        Core.SendResponse(late);
+        Assert.DoesNotContain(EVENT_TYPE.EV_AUTO_RECOVERY_BACKUP_FAIL, Events(uid));
     }
 
     [Fact]

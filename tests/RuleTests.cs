@@ -100,12 +100,16 @@ public class RuleTests
                 (autumn.AddMinutes(30), autumn.AddMinutes(90)),
             }, Rows(uid).Select(x => (x.m_tDisConnTime, x.m_tReConnTime)));
 
-            uint next = NewUID();
+            // Only the camera whose gap crosses the change is split; the other in the event is not.
+            uint next = NewUID(), plain = NewUID();
             Send(EVENT_TYPE.EV_NOTIFY_DEVICE_DISCONNECT, spring, Dev(), Cam(next));
-            Send(EVENT_TYPE.EV_NOTIFY_DEVICE_CONNECT, spring.AddMinutes(90), Dev(), Cam(next));
+            Send(EVENT_TYPE.EV_NOTIFY_DEVICE_DISCONNECT, spring.AddMinutes(40), Dev(), Cam(plain));
+            Send(EVENT_TYPE.EV_NOTIFY_DEVICE_CONNECT, spring.AddMinutes(90), Dev(), Cam(next), Cam(plain));
             Assert.Equal(new[] { (spring, spring.AddMinutes(30).AddSeconds(-1)), (spring.AddMinutes(30), spring.AddMinutes(90)) },
                 Rows(next).Select(x => (x.m_tDisConnTime, x.m_tReConnTime)));
+            Assert.Equal(new[] { (spring.AddMinutes(40), spring.AddMinutes(90)) }, Rows(plain).Select(x => (x.m_tDisConnTime, x.m_tReConnTime)));
             Delete(next);
+            Delete(plain);
         }
         finally
         {
