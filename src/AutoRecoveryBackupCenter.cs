@@ -43,7 +43,7 @@ namespace DllAutoRecoveryBackupMan
         private int m_nDataRetentionPeriod = 24;
         private int m_nPreBackupTime = 30;
         private int m_nPostBackupTime = 10;
-        private bool m_bCheckOverwrite = false;
+        private int m_nCheckOverwrite = 0;
         /// <summary>
         /// Fires every second (SECOND is 1000 ms) and checks each camera's current request step for
         /// an over-wait timeout.
@@ -178,14 +178,13 @@ namespace DllAutoRecoveryBackupMan
         }
 
         /// <summary>
-        /// Runs on a thread-pool thread. m_bCheckOverwrite skips a tick while the previous one is
-        /// still running, so a slow pass is never entered twice.
+        /// Runs on a thread-pool thread. m_nCheckOverwrite, tested and set in one step, skips a tick
+        /// while the previous one is still running, so a slow pass is never entered twice.
         /// </summary>
         private void OnOverWaitCheck(object source, ElapsedEventArgs e)
         {
-            if (m_bCheckOverwrite == false)
+            if (Interlocked.Exchange(ref m_nCheckOverwrite, 1) == 0)
             {
-                m_bCheckOverwrite = true;
                 try
                 {
                     for (int i = 0; i < m_lstARBCamera.Count; i++)
@@ -241,7 +240,7 @@ namespace DllAutoRecoveryBackupMan
                     NVRUtil.OutputDebugString((int)DEBUG_LEVEL.ERROR, this, "-----[ARB] [OnOverWaitCheck] EXCEPTION - " + ex.ToString());
                 }
 
-                m_bCheckOverwrite = false;
+                m_nCheckOverwrite = 0;
             }
         }
 
@@ -1237,7 +1236,7 @@ namespace DllAutoRecoveryBackupMan
                 recChanged = EvtObj.m_lstData[0] as RecordChanged;
             }
 
-            if (arbCam != null)
+            if (arbCam != null && arbCam.m_CurrentARBSection != null)
             {
                 // A zero m_tLastRecordTime means no recording time was reported, so the
                 // disconnection time is left unchanged.
@@ -1363,7 +1362,7 @@ namespace DllAutoRecoveryBackupMan
                 EvtObj.m_nUID.ToString()));
 
             ARBCamera arbCam = GetARBCamera(EvtObj.m_nUID);
-            if (arbCam != null)
+            if (arbCam != null && arbCam.m_CurrentARBSection != null)
             {
                 arbCam.m_bBackupStart = false;
                 arbCam.m_CurrentARBSection.m_CurrentSubBackupSection.m_bBackupComplete = true;
