@@ -314,7 +314,7 @@ namespace DllAutoRecoveryBackupMan
 
             if (m_CurrentARBSection != null)
             {
-                m_CurrentARBSection.CalculateSubBackupSecion(m_ARBcenter.nMinBackupTime);
+                m_CurrentARBSection.CalculateSubBackupSection(m_ARBcenter.nMinBackupTime);
                 
                 // Either no usable sub-period or a null list means nothing to back up. In that
                 // case the database record is deleted, listeners are told, and the queue moves to
@@ -528,10 +528,10 @@ namespace DllAutoRecoveryBackupMan
 			OverlapTrack overlapTrack = new OverlapTrack();
 			overlapTrack.m_nUID = m_camera.m_nUID;
 			overlapTrack.m_nParentUID = m_camera.m_nParentPID;
-			// The overlap-track and timeline requests both take their window from SetStTime and
-			// SetEdTime on the center, not from this section's disconnect and reconnect times.
-			overlapTrack.m_tStart = m_ARBcenter.SetStTime();
-			overlapTrack.m_tEnd = m_ARBcenter.SetEdTime();
+			// The overlap-track and timeline requests both take their window from GetStTime and
+			// GetEdTime on the center, not from this section's disconnect and reconnect times.
+			overlapTrack.m_tStart = m_ARBcenter.GetStTime();
+			overlapTrack.m_tEnd = m_ARBcenter.GetEdTime();
 			reqOverlapTrack.m_lstData.Add(overlapTrack as BaseObj);
 
 			reqOverlapTrack.m_nCommand = REQ_TYPE.TRACK_REQUEST;
@@ -560,8 +560,8 @@ namespace DllAutoRecoveryBackupMan
 			SearchTime searchTime = new SearchTime();
 			searchTime.m_nUID = m_camera.m_nUID;
 			searchTime.m_nParentUID = m_camera.m_nParentPID;
-			searchTime.m_tStart = m_ARBcenter.SetStTime();
-			searchTime.m_tEnd = m_ARBcenter.SetEdTime();
+			searchTime.m_tStart = m_ARBcenter.GetStTime();
+			searchTime.m_tEnd = m_ARBcenter.GetEdTime();
 			searchTime.m_nIVEvtType = IV_EVENT_TYPE.ALL;
 			searchTime.m_nMediaType = STREAM_TYPE.REC;
 			searchTime.m_nRecType = RECORD_TYPE.ALL;

@@ -106,7 +106,7 @@ namespace DllAutoRecoveryBackupMan
         /// [m_tDisConnTime, m_tReConnTime] and kept where it is at least nMinBackupTime seconds long,
         /// in time order.
         /// </summary>
-        public void CalculateSubBackupSecion(int nMinBackupTime)
+        public void CalculateSubBackupSection(int nMinBackupTime)
         {
             List<SubBackupSection> lstSub = new List<SubBackupSection>();
             lock (m_dicTimeline)

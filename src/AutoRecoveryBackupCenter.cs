@@ -254,11 +254,11 @@ namespace DllAutoRecoveryBackupMan
                 // converted to UTC.
                 DateTime dt = DateTime.Now.AddHours(-m_nDataRetentionPeriod);
                 dt = dt.AddSeconds(-m_nCameraSearchDelay);
-                DateTime d = dt.ToUniversalTime();
+                DateTime dtCutoff = dt.ToUniversalTime();
 
                 foreach (ARBCamera cam in m_lstARBCamera)
                 {
-                    cam.m_ARBSectionMan.CheckARBRetention(d);
+                    cam.m_ARBSectionMan.CheckARBRetention(dtCutoff);
                 }
             }
             catch (Exception ex)
@@ -290,44 +290,44 @@ namespace DllAutoRecoveryBackupMan
         /// The "ARB_MAN" tag on the events below lets OnEvent recognise events this manager sent
         /// itself.
         /// </summary>
-        public void NotifyEventARBBegin(uint m_nUID)
+        public void NotifyEventARBBegin(uint nUID)
         {
             EventObj Evt = new EventObj();
             Evt.m_nCommand = EVENT_TYPE.EV_NOTIFY_AUTO_RECOVERY_BACKUP_BEGIN;                        
-            Evt.m_nUID = m_nUID;
+            Evt.m_nUID = nUID;
             Evt.m_strLogMsg = "ARB_MAN";
 
             IManInputSink pInput = base.GetInputSink(MAN_TYPE.CORE_MAN);
             pInput.OnEvent(Evt);
 
             NVRUtil.OutputDebugString((int)DEBUG_LEVEL.DETAIL, this,
-                string.Format("-----[ARB] [EVENT] [ALL_AUTO_RECOVERY_BACKUP_BEGIN] CAMERA UID [{0}] ", m_nUID.ToString()));
+                string.Format("-----[ARB] [EVENT] [ALL_AUTO_RECOVERY_BACKUP_BEGIN] CAMERA UID [{0}] ", nUID.ToString()));
         }
 
-        public void NotifyEventARBEnd(uint m_nUID)
+        public void NotifyEventARBEnd(uint nUID)
         {
             EventObj Evt = new EventObj();
             Evt.m_nCommand = EVENT_TYPE.EV_NOTIFY_AUTO_RECOVERY_BACKUP_END;
-            Evt.m_nUID = m_nUID;
+            Evt.m_nUID = nUID;
             Evt.m_strLogMsg = "ARB_MAN";
 
             IManInputSink pInput = base.GetInputSink(MAN_TYPE.CORE_MAN);
             pInput.OnEvent(Evt);
 
             NVRUtil.OutputDebugString((int)DEBUG_LEVEL.DETAIL, this,
-                string.Format("-----[ARB] [EVENT] [ALL_AUTO_RECOVERY_BACKUP_END] CAMERA UID [{0}] ", m_nUID.ToString()));
+                string.Format("-----[ARB] [EVENT] [ALL_AUTO_RECOVERY_BACKUP_END] CAMERA UID [{0}] ", nUID.ToString()));
 
         }
         /// <summary>
         /// Reports a generic failure (AUTO_RECOVERY_NONE), unlike NotifyEventNoBackupData, which
         /// reports the specific no-data code under the same event type.
         /// </summary>
-        public void NotifyEventBacupFail(uint m_nUID)
+        public void NotifyEventBackupFail(uint nUID)
         {
             EventObj Evt = new EventObj();
             Evt.m_nCommand = EVENT_TYPE.EV_AUTO_RECOVERY_BACKUP_FAIL;
             Evt.m_nParam = (int)AUTO_RECOVERY_BACKUP_FAIL_CODE.AUTO_RECOVERY_NONE;
-            Evt.m_nUID = m_nUID;            
+            Evt.m_nUID = nUID;            
             Evt.m_strLogMsg = "ARB_MAN";
 
             IManInputSink pInput = base.GetInputSink(MAN_TYPE.CORE_MAN);
@@ -335,14 +335,14 @@ namespace DllAutoRecoveryBackupMan
 
             NVRUtil.OutputDebugString((int)DEBUG_LEVEL.DETAIL, this,
                 string.Format("-----[ARB] [EVENT] [AUTO_RECOVERY_BACKUP_FAIL] [AUTO_RECOVERY_NONE] CAMERA UID [{0}] ",
-                m_nUID.ToString()));
+                nUID.ToString()));
         }
-        public void NotifyEventNoBackupData(uint m_nUID)
+        public void NotifyEventNoBackupData(uint nUID)
         {
             EventObj Evt = new EventObj();
             Evt.m_nCommand = EVENT_TYPE.EV_AUTO_RECOVERY_BACKUP_FAIL;
             Evt.m_nParam = (int)AUTO_RECOVERY_BACKUP_FAIL_CODE.AUTO_RECOVERY_FAILED_NO_BACKUP_DATA;
-            Evt.m_nUID = m_nUID;
+            Evt.m_nUID = nUID;
             Evt.m_strLogMsg = "ARB_MAN";
 
             IManInputSink pInput = base.GetInputSink(MAN_TYPE.CORE_MAN);
@@ -350,7 +350,7 @@ namespace DllAutoRecoveryBackupMan
 
             NVRUtil.OutputDebugString((int)DEBUG_LEVEL.DETAIL, this,
                 string.Format("-----[ARB] [EVENT] [AUTO_RECOVERY_BACKUP_FAIL] [AUTO_RECOVERY_FAILED_NO_BACKUP_DATA] CAMERA UID [{0}] ",
-                m_nUID.ToString()));
+                nUID.ToString()));
         }
 
         /// <summary>
@@ -651,7 +651,7 @@ namespace DllAutoRecoveryBackupMan
         /// </summary>
         private void ErrorEx(uint UID, bool bRemove = false)
         {
-            NotifyEventBacupFail(UID);
+            NotifyEventBackupFail(UID);
             NextARBSection(UID, bRemove);
         }
 
@@ -810,7 +810,7 @@ namespace DllAutoRecoveryBackupMan
                         break;
                     case EVENT_TYPE.EV_AUTO_RECOVERY_BACKUP_FAIL:
                         // Failure events tagged "ARB_MAN" were sent by this manager
-                        // (NotifyEventBacupFail and others) and come back here. They are skipped
+                        // (NotifyEventBackupFail and others) and come back here. They are skipped
                         // so they are not handled again as camera failures.
                         if (EvtObj.m_strLogMsg != "ARB_MAN")
                         {
@@ -991,12 +991,10 @@ namespace DllAutoRecoveryBackupMan
                                 DateTime dstEnd = daylight.End.AddTicks((TimeSpan.TicksPerSecond - daylight.End.Ticks % TimeSpan.TicksPerSecond) % TimeSpan.TicksPerSecond);
                                 DateTime utcDST_Start = daylight.Start.ToUniversalTime();
                                 DateTime utcDST_End = dstEnd.ToUniversalTime();
-                                // Despite its name, this is the DST end in UTC minus one delta.
                                 // For example, with a UTC end of 01:00 and a delta of 1 h, this is
                                 // 00:00, and the value on the next line is 23:00 the previous day.
-                                DateTime utcDST_Start_PlusDelta = utcDST_End.Subtract(daylight.Delta);
-                                DateTime utcDST_Start_MinusDelta = utcDST_Start_PlusDelta.Subtract(daylight.Delta);
-                                DateTime utcDST_End_PlusDelta = dstEnd.ToUniversalTime();
+                                DateTime utcDST_End_MinusDelta = utcDST_End.Subtract(daylight.Delta);
+                                DateTime utcDST_End_MinusTwoDeltas = utcDST_End_MinusDelta.Subtract(daylight.Delta);
                                 
                                 bool bDisconDST = TimeZoneInfo.Local.IsDaylightSavingTime(dtDisconn);
                                 bool bReconnDST = TimeZoneInfo.Local.IsDaylightSavingTime(dtReconn);
@@ -1009,8 +1007,8 @@ namespace DllAutoRecoveryBackupMan
                                         // When both ends share a DST state, the flag is passed as
                                         // true if either end falls in the window from two deltas
                                         // before the UTC DST end up to that end.
-                                        if ((utcDST_Start_MinusDelta <= dtReconn && dtReconn < utcDST_End_PlusDelta) ||
-                                                (utcDST_Start_MinusDelta <= dtDisconn && dtDisconn < utcDST_End_PlusDelta))
+                                        if ((utcDST_End_MinusTwoDeltas <= dtReconn && dtReconn < utcDST_End) ||
+                                                (utcDST_End_MinusTwoDeltas <= dtDisconn && dtDisconn < utcDST_End))
                                         {
                                             arbCam.m_ARBSectionMan.SetStandbySectionReConnTime(dtReconn, true);
                                         }
@@ -1022,7 +1020,7 @@ namespace DllAutoRecoveryBackupMan
                                     else if (bDisconDST == true)
                                     {
                                         //DST change(On->Off)
-                                        arbCam.m_ARBSectionMan.SetStandbySectionReConnTime(utcDST_Start_PlusDelta.AddSeconds(-1), true);
+                                        arbCam.m_ARBSectionMan.SetStandbySectionReConnTime(utcDST_End_MinusDelta.AddSeconds(-1), true);
                                     }
                                     else
                                     {
@@ -1041,7 +1039,7 @@ namespace DllAutoRecoveryBackupMan
                                         if (bDisconDST == true)
                                         {
                                             EventObj Evt = EvtCam.Copy();
-                                            Evt.m_tEvent = utcDST_Start_PlusDelta;
+                                            Evt.m_tEvent = utcDST_End_MinusDelta;
                                             EventDeviceDisConnect(Evt);
 
                                             EventObj Evt2 = EvtCam.Copy();
@@ -1242,9 +1240,9 @@ namespace DllAutoRecoveryBackupMan
                 // disconnection time is left unchanged.
                 if (recChanged != null && recChanged.m_tLastRecordTime != 0)
                 {
-                    DateTime setDisconectTime = NVRUtil.ConvertTimeTToDateTime(recChanged.m_tLastRecordTime, DateTimeKind.Utc);
+                    DateTime setDisconnectTime = NVRUtil.ConvertTimeTToDateTime(recChanged.m_tLastRecordTime, DateTimeKind.Utc);
 
-                    arbCam.m_ARBSectionMan.SetCurrentSectionDisconnTime(setDisconectTime);
+                    arbCam.m_ARBSectionMan.SetCurrentSectionDisconnTime(setDisconnectTime);
                     arbCam.m_CurrentARBSection.m_CurrentSubBackupSection.m_tFailStopTime = NVRUtil.ConvertTimeTToDateTime(recChanged.m_tLastRecordTime, DateTimeKind.Utc);
 
                     NVRUtil.OutputDebugString((int)DEBUG_LEVEL.DETAIL, this,
@@ -1402,7 +1400,7 @@ namespace DllAutoRecoveryBackupMan
         /// Start of the search window in UTC: now − retention hours − search delay seconds, the
         /// same cutoff the retention timer uses.
         /// </summary>
-        public DateTime SetStTime()
+        public DateTime GetStTime()
         {
             DateTime st;            
             DateTime dt = DateTime.Now;
@@ -1415,7 +1413,7 @@ namespace DllAutoRecoveryBackupMan
         /// <summary>
         /// End of the search window: three hours past the current UTC time.
         /// </summary>
-        public DateTime SetEdTime()
+        public DateTime GetEdTime()
         {            
             DateTime dt = DateTime.Now;
             DateTime dtUTC = dt.ToUniversalTime();

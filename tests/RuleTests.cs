@@ -29,7 +29,7 @@ public class RuleTests
         section.SetTimeline(1, new List<RecordTime> { new RecordTime { m_tStart = t.AddSeconds(40), m_tEnd = t.AddSeconds(200) } });
         Assert.True(section.IsDoneGetTimeline());
 
-        section.CalculateSubBackupSecion(5);
+        section.CalculateSubBackupSection(5);
         Assert.Equal(new[] { (t, t.AddSeconds(20), 2u), (t.AddSeconds(40), t.AddSeconds(100), 1u) },
             section.m_listSubBackupSection.Select(x => (x.m_tStartTime, x.m_tEndTime, x.m_nCameraTrackID)));
 
