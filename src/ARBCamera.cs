@@ -103,7 +103,7 @@ namespace DllAutoRecoveryBackupMan
 
                 // This blocks the calling thread for the full minute. The section is checked again
                 // afterwards because it may have been removed in the meantime.
-                Thread.Sleep(60000);
+                Thread.Sleep(DEF_ARB.DELAY_BEFORE_RETRY * SECOND);
 
                 if (m_CurrentARBSection != null)
                 {
@@ -172,7 +172,7 @@ namespace DllAutoRecoveryBackupMan
 
                     // This leaves a 5 second gap between the end event of one section and the
                     // begin event of the next.
-                    Thread.Sleep(5000);
+                    Thread.Sleep(DEF_ARB.DELAY_BEFORE_START * SECOND);
 
                     ARBSection arbSection = m_ARBSectionMan.GetFirstSection();
                     

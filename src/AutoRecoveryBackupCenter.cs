@@ -38,11 +38,11 @@ namespace DllAutoRecoveryBackupMan
         public int nMinBackupTime { get { return m_nMinBackupTime; } }
         public int nPreBackupTime { get { return m_nPreBackupTime; } }
         public int nPostBackupTime { get { return m_nPostBackupTime; } }
-        private int m_nMinBackupTime = 2;
-        private int m_nCameraSearchDelay = 30;
-        private int m_nDataRetentionPeriod = 24;
-        private int m_nPreBackupTime = 30;
-        private int m_nPostBackupTime = 10;
+        private int m_nMinBackupTime = DEF_ARB.MINIMUM_BACKUP_TIME;
+        private int m_nCameraSearchDelay = DEF_ARB.CAMERA_SEARCH_DELAY;
+        private int m_nDataRetentionPeriod = DEF_ARB.DATA_RETENTION_PERIOD;
+        private int m_nPreBackupTime = DEF_ARB.PRE_BACKUP_TIME;
+        private int m_nPostBackupTime = DEF_ARB.POST_BACKUP_TIME;
         private int m_nCheckOverwrite = 0;
         /// <summary>
         /// Fires every second (SECOND is 1000 ms) and checks each camera's current request step for
@@ -158,23 +158,23 @@ namespace DllAutoRecoveryBackupMan
 
             str = MSInfo.MSInfoManager.IniReadValue(MSInfo.MSInfoManager.CommonSession, "ARBRetentionPeriod");
             if (false == Int32.TryParse(str, out m_nDataRetentionPeriod))
-                m_nDataRetentionPeriod = 24;            
+                m_nDataRetentionPeriod = DEF_ARB.DATA_RETENTION_PERIOD;            
 
             str = MSInfo.MSInfoManager.IniReadValue(MSInfo.MSInfoManager.CommonSession, "ARBMinimumBackup");
             if (false == Int32.TryParse(str, out m_nMinBackupTime))
-                m_nMinBackupTime = 2;
+                m_nMinBackupTime = DEF_ARB.MINIMUM_BACKUP_TIME;
 
             str = MSInfo.MSInfoManager.IniReadValue(MSInfo.MSInfoManager.CommonSession, "ARBCameraSearchDelay");
             if (false == Int32.TryParse(str, out m_nCameraSearchDelay))
-                m_nCameraSearchDelay = 30;
+                m_nCameraSearchDelay = DEF_ARB.CAMERA_SEARCH_DELAY;
 
             str = MSInfo.MSInfoManager.IniReadValue(MSInfo.MSInfoManager.CommonSession, "ARBPreBackup");
             if (false == Int32.TryParse(str, out m_nPreBackupTime))
-                m_nPreBackupTime = 30;
+                m_nPreBackupTime = DEF_ARB.PRE_BACKUP_TIME;
 
             str = MSInfo.MSInfoManager.IniReadValue(MSInfo.MSInfoManager.CommonSession, "ARBPostBackup");
             if (false == Int32.TryParse(str, out m_nPostBackupTime))
-                m_nPostBackupTime = 10;
+                m_nPostBackupTime = DEF_ARB.POST_BACKUP_TIME;
         }
 
         /// <summary>
