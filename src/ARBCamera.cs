@@ -270,9 +270,6 @@ namespace DllAutoRecoveryBackupMan
         public void ThreadFuncTimelineRequest()
         {
             // ARB 재검색에 의해 딜레이 조정
-            DateTime currentTime = DateTime.Now;
-            int nSearchDelay = Convert.ToInt32(currentTime.ToUniversalTime().Subtract(m_CurrentARBSection.m_arbInfo.m_tReConnTime).TotalSeconds);
-
             if (m_CurrentARBSection.m_nSleepTime > 0)
             {
                 Thread.Sleep(m_CurrentARBSection.m_nSleepTime * SECOND);
@@ -495,7 +492,7 @@ namespace DllAutoRecoveryBackupMan
             reqSyncTime.m_nSeqID = m_ARBcenter.GetNextSeqID();
             // The request needs at least one data object even if it is not used, as the existing
             // comment notes.
-            reqSyncTime.m_lstData.Add(m_camera as BaseObj); // 더미 데이타라도 하나 있어야됨
+            reqSyncTime.m_lstData.Add(m_camera); // 더미 데이타라도 하나 있어야됨
 
             reqSyncTime.PushRequestor(MAN_TYPE.LOCAL, reqSyncTime.m_nSeqID);
             input.Request(reqSyncTime);
@@ -509,7 +506,7 @@ namespace DllAutoRecoveryBackupMan
 
             RequestObj reqSave = new RequestObj();
 
-            reqSave.m_lstData.Add(camera as BaseObj);
+            reqSave.m_lstData.Add(camera);
             reqSave.m_nCommand = REQ_TYPE.SAVE_CAMERA;
             reqSave.m_nSeqID = m_ARBcenter.GetNextSeqID();
 
@@ -532,7 +529,7 @@ namespace DllAutoRecoveryBackupMan
 			// GetEdTime on the center, not from this section's disconnect and reconnect times.
 			overlapTrack.m_tStart = m_ARBcenter.GetStTime();
 			overlapTrack.m_tEnd = m_ARBcenter.GetEdTime();
-			reqOverlapTrack.m_lstData.Add(overlapTrack as BaseObj);
+			reqOverlapTrack.m_lstData.Add(overlapTrack);
 
 			reqOverlapTrack.m_nCommand = REQ_TYPE.TRACK_REQUEST;
 			reqOverlapTrack.m_nSeqID = m_ARBcenter.GetNextSeqID();
@@ -597,7 +594,7 @@ namespace DllAutoRecoveryBackupMan
             SetAutoRecoveryBackupData(ref m_camera, arb.m_arbInfo, arb.m_CurrentSubBackupSection);
 
             RequestObj reqSave = new RequestObj();
-            reqSave.m_lstData.Add(m_camera as BaseObj);
+            reqSave.m_lstData.Add(m_camera);
             reqSave.m_nCommand = REQ_TYPE.AUTO_RECOVERY_BACKUP;
             reqSave.m_nSeqID = m_ARBcenter.GetNextSeqID();
 
@@ -623,7 +620,7 @@ namespace DllAutoRecoveryBackupMan
             IManInput input = m_ARBcenter.GetInput(MAN_TYPE.VIDEOPANEL);
 
             RequestObj reqSave = new RequestObj();
-            reqSave.m_lstData.Add(m_camera as BaseObj);
+            reqSave.m_lstData.Add(m_camera);
             reqSave.m_nCommand = REQ_TYPE.AUTO_RECOVERY_BACKUP_STOP;
             reqSave.m_nSeqID = m_ARBcenter.GetNextSeqID();
 

@@ -154,7 +154,7 @@ namespace DllAutoRecoveryBackupMan
         /// </summary>
         private void GetIniData()
         {
-            string str = "0";
+            string str;
 
             str = MSInfo.MSInfoManager.IniReadValue(MSInfo.MSInfoManager.CommonSession, "ARBRetentionPeriod");
             if (false == Int32.TryParse(str, out m_nDataRetentionPeriod))
@@ -573,8 +573,7 @@ namespace DllAutoRecoveryBackupMan
         // responses
         private ARBCamera GetARBCameraOfResponse(UInt32 UID)
         {
-            ARBCamera arbCam = null;
-            arbCam = GetARBCamera(UID);
+            ARBCamera arbCam = GetARBCamera(UID);
             // A camera with no current gap has nothing that the response answers, so it is dropped.
             if (arbCam != null && arbCam.m_CurrentARBSection == null)
             {
@@ -1402,12 +1401,8 @@ namespace DllAutoRecoveryBackupMan
         /// </summary>
         public DateTime GetStTime()
         {
-            DateTime st;            
-            DateTime dt = DateTime.Now;
-            DateTime dtUTC = dt.ToUniversalTime();
-            st = dtUTC.AddHours(-m_nDataRetentionPeriod);
-            st = st.AddSeconds(-m_nCameraSearchDelay);
-            return st;
+            DateTime st = DateTime.Now.ToUniversalTime().AddHours(-m_nDataRetentionPeriod);
+            return st.AddSeconds(-m_nCameraSearchDelay);
         }
 
         /// <summary>
@@ -1415,10 +1410,7 @@ namespace DllAutoRecoveryBackupMan
         /// </summary>
         public DateTime GetEdTime()
         {            
-            DateTime dt = DateTime.Now;
-            DateTime dtUTC = dt.ToUniversalTime();
-            DateTime ed = dtUTC.AddHours(3);
-            return ed;
+            return DateTime.Now.ToUniversalTime().AddHours(3);
         }        
     }
 }

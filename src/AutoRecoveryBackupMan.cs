@@ -159,7 +159,7 @@ namespace DllAutoRecoveryBackupMan
 		{
 			// The result is always success, even when a null schedule is skipped and nothing is
 			// added.
-			RET_TYPE ret = RET_TYPE.RET_SUCCESS; ;
+			RET_TYPE ret = RET_TYPE.RET_SUCCESS;
 
 			// A null schedule is ignored; duplicates are not checked, so the same record can be
 			// added twice.
