@@ -13,7 +13,7 @@ namespace DllAutoRecoveryBackupMan
     {
         /// <summary>
         /// The basic timeout in seconds for a step that has no timeline left to search. It is kept
-        /// at a minimum of 10 s, as the existing comment says.
+        /// at a minimum of 10 s.
         /// </summary>
         private const int BASIC_WAIT_SEC = 10;  // 검색할 타임라인이 없을 때, 다음 step을 진행할 때까지 기다릴 시간.	( DVR에서 벗어나기 위해 최소 10초 유지 )
         private const int SECOND = 1000;
@@ -490,8 +490,7 @@ namespace DllAutoRecoveryBackupMan
 			reqSyncTime.m_nCommand = REQ_TYPE.RES;
             reqSyncTime.m_nSubCommand = SUB_REQ_TYPE.RES_SVR_SYNCTIME;
             reqSyncTime.m_nSeqID = m_ARBcenter.GetNextSeqID();
-            // The request needs at least one data object even if it is not used, as the existing
-            // comment notes.
+            // The request needs at least one data object even if it is not used.
             reqSyncTime.m_lstData.Add(m_camera); // 더미 데이타라도 하나 있어야됨
 
             reqSyncTime.PushRequestor(MAN_TYPE.LOCAL, reqSyncTime.m_nSeqID);
@@ -707,7 +706,7 @@ namespace DllAutoRecoveryBackupMan
             camera.m_AutoRecoveryBackup.m_nUID = arbInfo.m_nUID; 
             // The start is moved back by the pre-backup margin, unless the search ran with DST off
             // while that earlier moment falls in local DST. In that case the unshifted start is
-            // sent, as the existing comment below describes.
+            // sent.
             if (!arbInfo.m_bIsDSTOn && TimeZoneInfo.Local.IsDaylightSavingTime(subSection.m_tStartTime.AddSeconds(-1 * m_ARBcenter.nPreBackupTime)))
             { 
                 // before and after DSST  DST off 로 검색했지만, 검색하는 시간은 dst가 적용되어있어 시간 보정

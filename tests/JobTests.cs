@@ -11,7 +11,7 @@ using Xunit;
 using static Plugin;
 
 /// <summary>
-/// One test a job of shared/JOBS.md, driven as the host drives the plug-in.
+/// One test for each thing the plug-in does, driven as the host drives it.
 /// </summary>
 public class JobTests
 {

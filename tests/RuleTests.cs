@@ -10,7 +10,7 @@ using Xunit;
 using static Plugin;
 
 /// <summary>
-/// The rules and error paths that the jobs rest on.
+/// The rules and error paths that the plug-in's work rests on.
 /// </summary>
 public class RuleTests
 {
